@@ -50,25 +50,26 @@ while (true)
             // A chunk: "bytes FIRST-LAST/TOTAL", or "bytes */TOTAL" when nothing is left to send.
             string range = request.Headers["Content-Range"] ?? "bytes */*";
             string path = ObjectPath(upload.Bucket, upload.Name);
+            long length;
             using (FileStream file = new FileStream(path, FileMode.Open))
             {
                 string[] span = range.Substring(6).Split('/')[0].Split('-');
                 file.Position = span[0] == "*" ? file.Length : long.Parse(span[0]);
                 request.InputStream.CopyTo(file);
                 file.SetLength(file.Position);
+                length = file.Length;
             }
-            byte[] data = File.ReadAllBytes(path);
-            if (range.EndsWith("/*") || long.Parse(range.Split('/')[1]) > data.Length)
+            if (range.EndsWith("/*") || long.Parse(range.Split('/')[1]) > length)
             {
-                if (data.Length > 0)
+                if (length > 0)
                 {
-                    response.AddHeader("Range", "bytes=0-" + (data.Length - 1));
+                    response.AddHeader("Range", "bytes=0-" + (length - 1));
                 }
                 Answer(response, 308, null);
                 continue;
             }
             uploads.Remove(request.QueryString["upload_id"]!);
-            AnswerObject(response, upload.Bucket, upload.Name, data);
+            AnswerObject(response, upload.Bucket, upload.Name, File.ReadAllBytes(path));
         }
         else if (parts is ["b", var b, "o", var o] && (request.HttpMethod == "GET" || request.HttpMethod == "DELETE"))
         {
