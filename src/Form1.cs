@@ -256,7 +256,8 @@ namespace GoogleSpeech2
             }
             else
             {
-                _CALBEZA_GCP what = new _CALBEZA_GCP("YOUR_PROJECT_ID");
+                _CALBEZA_GCP what = new _CALBEZA_GCP(_ProjectId);
+                what.LanguageCode = _LanguageCode;
                 if (textBoxFile.Text.ToLower().EndsWith(".flac"))
                 {
                     what.Encoding = _CALBEZA_GCP.EncodingTypes.Flac;

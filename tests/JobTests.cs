@@ -102,6 +102,12 @@ public class JobTests(Workspace workspace) : IClassFixture<Workspace>
     }
 
     [Fact]
+    public void ShortFailsForLanguageWithoutModel()
+    {
+        AssertFailed(Transcribe("--short -p proj -l xx-YY -f speech.wav"), "Synchronous Recognition Error!");
+    }
+
+    [Fact]
     public void LongWavIsUploadedRecognisedAndDeleted()
     {
         AssertTranscribed(Transcribe("-b bucket -s sub/dir -p proj -f speech.wav"));
