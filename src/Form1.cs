@@ -180,41 +180,41 @@ namespace GoogleSpeech2
             string aFile = textBoxFile.Text;
             if (checkBoxGreaterThanMin.Checked)
             {
-                _CALBEZA_GCP what = new _CALBEZA_GCP(_ProjectId);
-                what.LanguageCode = _LanguageCode;
+                _CALBEZA_GCP gcp = new _CALBEZA_GCP(_ProjectId);
+                gcp.LanguageCode = _LanguageCode;
                 // Encoding is chosen from the extension alone, ignoring case: ".FLAC" gives Flac,
                 // and anything else, such as ".wav", is sent as Linear16.
                 if (aFile.ToLower().EndsWith(".flac"))
                 {
-                    what.Encoding = _CALBEZA_GCP.EncodingTypes.Flac;
+                    gcp.Encoding = _CALBEZA_GCP.EncodingTypes.Flac;
                 }
                 else
                 {
-                    what.Encoding = _CALBEZA_GCP.EncodingTypes.Linear16;
+                    gcp.Encoding = _CALBEZA_GCP.EncodingTypes.Linear16;
                 }
                 // A return of 0 counts as success here, as it does for DoAsyncRecognize,
                 // DeleteFile and DoSyncRecognize.
-                if (what.UploadFile(aFile, _Bucket, _Subfolder, Path.GetFileName(aFile)) == 0)
+                if (gcp.UploadFile(aFile, _Bucket, _Subfolder, Path.GetFileName(aFile)) == 0)
                 {
                     string gcs_uri = "gs://" + _Bucket + "/" + _Subfolder + "/" + Path.GetFileName(aFile);
                     string strOutput = "";
-                    if (what.DoAsyncRecognize(gcs_uri, ref strOutput) == 0)
+                    if (gcp.DoAsyncRecognize(gcs_uri, ref strOutput) == 0)
                     {
                         // The uploaded object is deleted only after recognition succeeds. If the
                         // delete fails, the run reports status -1 and the transcript is neither
                         // shown nor stored.
-                        if (what.DeleteFile(_Bucket, _Subfolder, Path.GetFileName(aFile)) != 0)
+                        if (gcp.DeleteFile(_Bucket, _Subfolder, Path.GetFileName(aFile)) != 0)
                         {
                             // Every failure result has words 0 and an empty transcript.
                             GoogleResult r1 = new GoogleResult();
                             r1.status = -1;
-                            r1.statusstr = "Error deleting file! " + what.LastStatusStr;
+                            r1.statusstr = "Error deleting file! " + gcp.LastStatusStr;
                             r1.words = 0;
                             r1.transcript = "";
                             _JsonOutput = JsonConvert.SerializeObject(r1);
                             if (!_ExitAutomatically)
                             {
-                                MessageBox.Show("Error deleting file!\n\n" + what.LastStatusStr, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                MessageBox.Show("Error deleting file!\n\n" + gcp.LastStatusStr, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                             // Returning early skips the closing "Done." message, since an error
                             // box has already been shown.
@@ -225,7 +225,7 @@ namespace GoogleSpeech2
                         GoogleResult r2 = new GoogleResult();
                         r2.status = 0;
                         r2.statusstr = "OK";
-                        r2.words = what.WordCount;
+                        r2.words = gcp.WordCount;
                         r2.transcript = strOutput;
                         _JsonOutput = JsonConvert.SerializeObject(r2);
                     }
@@ -233,7 +233,7 @@ namespace GoogleSpeech2
                     {
                         GoogleResult r1 = new GoogleResult();
                         r1.status = -1;
-                        r1.statusstr = "Asynchronous Recognition Error! " + what.LastStatusStr;
+                        r1.statusstr = "Asynchronous Recognition Error! " + gcp.LastStatusStr;
                         r1.words = 0;
                         r1.transcript = "";
                         _JsonOutput = JsonConvert.SerializeObject(r1);
@@ -243,36 +243,36 @@ namespace GoogleSpeech2
                 {
                     GoogleResult r1 = new GoogleResult();
                     r1.status = -1;
-                    r1.statusstr = "Error uploading file! " + what.LastStatusStr;
+                    r1.statusstr = "Error uploading file! " + gcp.LastStatusStr;
                     r1.words = 0;
                     r1.transcript = "";
                     _JsonOutput = JsonConvert.SerializeObject(r1);
                     if (!_ExitAutomatically)
                     {
-                        MessageBox.Show("Error uploading file!\n\n" + what.LastStatusStr, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show("Error uploading file!\n\n" + gcp.LastStatusStr, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     return;
                 }
             }
             else
             {
-                _CALBEZA_GCP what = new _CALBEZA_GCP(_ProjectId);
-                what.LanguageCode = _LanguageCode;
+                _CALBEZA_GCP gcp = new _CALBEZA_GCP(_ProjectId);
+                gcp.LanguageCode = _LanguageCode;
                 if (textBoxFile.Text.ToLower().EndsWith(".flac"))
                 {
-                    what.Encoding = _CALBEZA_GCP.EncodingTypes.Flac;
+                    gcp.Encoding = _CALBEZA_GCP.EncodingTypes.Flac;
                 }
                 else
                 {
-                    what.Encoding = _CALBEZA_GCP.EncodingTypes.Linear16;
+                    gcp.Encoding = _CALBEZA_GCP.EncodingTypes.Linear16;
                 }
                 string strOutput = "";
-                if (what.DoSyncRecognize(textBoxFile.Text, ref strOutput) == 0)
+                if (gcp.DoSyncRecognize(textBoxFile.Text, ref strOutput) == 0)
                 {
                     GoogleResult r1 = new GoogleResult();
                     r1.status = 0;
                     r1.statusstr = "OK";
-                    r1.words = what.WordCount;
+                    r1.words = gcp.WordCount;
                     r1.transcript = strOutput;
                     _JsonOutput = JsonConvert.SerializeObject(r1);
                     richTextBoxResults.Text = strOutput;
@@ -281,7 +281,7 @@ namespace GoogleSpeech2
                 {
                     GoogleResult r1 = new GoogleResult();
                     r1.status = -1;
-                    r1.statusstr = "Synchronous Recognition Error! " + what.LastStatusStr;
+                    r1.statusstr = "Synchronous Recognition Error! " + gcp.LastStatusStr;
                     r1.words = 0;
                     r1.transcript = "";
                     _JsonOutput = JsonConvert.SerializeObject(r1);
